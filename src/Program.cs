@@ -1,0 +1,34 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Windows;
+using System.Windows.Media.Animation;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
+using RsaKeyGenerationStudio.Services;
+using RsaKeyGenerationStudio.ViewModels;
+
+namespace RsaKeyGenerationStudio;
+
+public partial class App : Application
+{
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+
+        var services = new ServiceCollection();
+
+        services.AddSingleton<IAppPreferencesService, AppPreferencesService>();
+        services.AddSingleton<IClipboardService, ClipboardService>();
+        services.AddSingleton<RsaKeyGenerationService>();
+        services.AddSingleton<MainViewModel>();
+        services.AddSingleton<MainWindow>();
+
+        Ioc.Default.ConfigureServices(services.BuildServiceProvider());
+
+        var mainWindow = Ioc.Default.GetRequiredService<MainWindow>();
+        mainWindow.Show();
+    }
+}
