@@ -1,0 +1,8 @@
+namespace RsaKeyGenerationStudio.Services;
+
+public interface IAppPreferencesService
+{
+    AppPreferences Load();
+
+    void Save(AppPreferences preferences);
+}

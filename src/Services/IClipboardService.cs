@@ -1,0 +1,6 @@
+namespace RsaKeyGenerationStudio.Services;
+
+public interface IClipboardService
+{
+    void SetText(string text);
+}
