@@ -136,7 +136,17 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        _clipboardService.SetText(File.ReadAllText(SelectedGeneratedFile));
+        try
+        {
+            _clipboardService.SetText(File.ReadAllText(SelectedGeneratedFile));
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Copy failed: {ex.Message}";
+            await ShowTransientToastAsync("Copy failed.", false);
+            return;
+        }
+
         StatusMessage = $"Copied {Path.GetFileName(SelectedGeneratedFile)} to the clipboard.";
         await ShowTransientToastAsync("Key copied.", true);
     }

@@ -112,7 +112,7 @@ public class MainViewModelTests : IDisposable
     }
 
     [Fact]
-    public async Task CopySelectedFileContent_WhenTheFileIsGone_ReportsIt()
+    public async Task CopySelectedFileContent_WhenTheFileIsGoneOrLocked_ReportsIt()
     {
         var viewModel = CreateViewModel();
         viewModel.SelectedGeneratedFile = Path.Combine(_outputDirectory, "Missing.Private.pem");
@@ -120,6 +120,17 @@ public class MainViewModelTests : IDisposable
         await viewModel.CopySelectedFileContentCommand.ExecuteAsync(null);
 
         Assert.Equal("The selected file could not be found.", viewModel.StatusMessage);
+        Assert.Null(_clipboard.Text);
+
+        Directory.CreateDirectory(_outputDirectory);
+        viewModel.SelectedGeneratedFile = Path.Combine(_outputDirectory, "Locked.Private.pem");
+        using (new FileStream(viewModel.SelectedGeneratedFile, FileMode.Create, FileAccess.Write, FileShare.None))
+        {
+            await viewModel.CopySelectedFileContentCommand.ExecuteAsync(null);
+        }
+
+        Assert.StartsWith("Copy failed: ", viewModel.StatusMessage);
+        Assert.False(viewModel.IsToastSuccess);
         Assert.Null(_clipboard.Text);
     }
 
