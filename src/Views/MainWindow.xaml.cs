@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Xml.Linq;
-using Microsoft.Win32;
 using RsaKeyGenerationStudio.ViewModels;
 using WinForms = System.Windows.Forms;
 
