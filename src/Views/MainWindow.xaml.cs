@@ -96,8 +96,7 @@ namespace RsaKeyGenerationStudio
                 return;
             }
 
-            var keySecret = string.Empty;
-            if (!TryPromptForKeySecret(out keySecret))
+            if (!TryPromptForKeySecret(out var keySecret))
             {
                 viewModel.StatusMessage = "Verification canceled.";
                 return;
